@@ -81,6 +81,26 @@ internal static class TestEnvironment
         return true;
     }
 
+    /// <summary>
+    /// Shows the form modally and, once ready holds, clicks the button with that text (closes the
+    /// form for null); after 30 seconds the form is closed.
+    /// </summary>
+    public static DialogResult ShowAndClick(Form form, string? buttonText, Func<bool>? ready = null)
+    {
+        var end = DateTime.UtcNow.AddSeconds(30);
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (DateTime.UtcNow > end) { timer.Stop(); form.Close(); return; }
+            if (ready is not null && !ready()) return;
+            timer.Stop();
+            if (buttonText is null) form.Close();
+            else All(form).OfType<Button>().First(b => b.Text == buttonText).PerformClick();
+        };
+        timer.Start();
+        return form.ShowDialog();
+    }
+
     public static void UseFormsContext() =>
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 
