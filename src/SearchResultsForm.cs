@@ -96,7 +96,7 @@ public class SearchResultsForm : Form
             return;
         }
 
-        _statusLabel.Text = $"{results.Count} resultaten. Vink aan wat je wilt downloaden en klik op Toevoegen.";
+        _statusLabel.Text = $"Resultaten: {results.Count}. Vink aan wat je wilt downloaden en klik op Toevoegen.";
         foreach (var result in results)
         {
             var row = new ListViewItem(result.Title ?? result.Url) { Tag = result };

@@ -9,7 +9,7 @@ namespace YtDlpQueueDesktop.Services;
 public class DownloadQueueService
 {
     private const int Max403Retries = 3;
-    private const int RetryCountdownSeconds = 15;
+    private const int RetryCountdownSeconds = 10;
     private static readonly TimeSpan CompletedLinger = TimeSpan.FromSeconds(10);
 
     private static readonly Regex ProgressLine = new(@"^\[download\]\s+(\d+(?:\.\d+)?)%(?:.*?\bat\s+(\S+))?(?:.*?\bETA\s+(\S+))?");

@@ -106,6 +106,29 @@ public class DownloadQueueTests : IDisposable
     }
 
     [Fact]
+    public async Task Http403IsRetriedAfterACountdownInTheStatus()
+    {
+        var marker = Path.Combine(Root, "403-" + Guid.NewGuid().ToString("N"));
+        var original = File.ReadAllBytes(ToolPaths.YtDlp);
+        WriteScript(ToolPaths.YtDlp, $"if [ ! -e '{marker}' ]; then touch '{marker}'; echo 'ERROR: unable to download video data: HTTP Error 403: Forbidden' >&2; exit 1; fi\necho '[download] Destination: /x/Titel.f137.mp4'");
+        try
+        {
+            var queue = StartQueue();
+            queue.Enqueue(WatchUrl("zee00000001"), "video", null);
+            var item = queue.Items.Single();
+            Assert.True(await WaitFor(() => item.ErrorMessage == "403-fout, nieuwe poging 1/3 over 9 s..."));
+            Assert.Equal(DownloadStatus.Bezig, item.Status);
+            Assert.True(await WaitFor(() => item.Status == DownloadStatus.Voltooid, 15));
+            Assert.Equal("Titel", item.Title);
+            Assert.Null(item.ErrorMessage);
+        }
+        finally
+        {
+            File.WriteAllBytes(ToolPaths.YtDlp, original);
+        }
+    }
+
+    [Fact]
     public void ArgumentsFollowTheFormatFolderAndCookies()
     {
         var cookies = Path.Combine(Root, "args-cookies.txt");
