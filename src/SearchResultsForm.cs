@@ -117,9 +117,7 @@ public class SearchResultsForm : Form
         string text;
         try
         {
-            var count = (await _queue.ExpandUrlAsync(result.Url!)).Urls.Count;
-            row.Tag = result with { VideoCount = count };
-            text = count.ToString();
+            text = (await _queue.ExpandUrlAsync(result.Url!)).Urls.Count.ToString();
         }
         catch
         {

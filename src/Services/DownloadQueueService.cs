@@ -234,14 +234,13 @@ public class DownloadQueueService
     private void ReadLine(DownloadItem item, string line)
     {
         var progress = ProgressLine.Match(line);
-        var destination = DestinationLine.Match(line);
         if (progress.Success)
         {
             item.ProgressPercent = (int)double.Parse(progress.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
             item.Speed = progress.Groups[2].Success ? progress.Groups[2].Value : item.Speed;
             item.Eta = progress.Groups[3].Success ? progress.Groups[3].Value : null;
         }
-        else if (destination.Success)
+        else if (DestinationLine.Match(line) is { Success: true } destination)
         {
             // Separate video and audio streams are named Title.f137.mp4 before merging.
             item.Title = Regex.Replace(Path.GetFileNameWithoutExtension(destination.Groups[1].Value.Trim()), @"\.f\d+$", "");
