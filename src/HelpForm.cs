@@ -49,7 +49,7 @@ namespace YtDlpQueueDesktop
 
         public HelpForm()
         {
-            Text = "Help — yt-dlp Queue";
+            Text = "Help";
             ClientSize = new Size(520, 560);
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.FixedDialog;

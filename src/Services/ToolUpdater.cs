@@ -114,7 +114,7 @@ public static class ToolUpdater
     {
         var client = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
         // GitHub's API refuses requests without a User-Agent.
-        client.DefaultRequestHeaders.UserAgent.ParseAdd("yt-dlp-Queue/" + AppVersion.Version);
+        client.DefaultRequestHeaders.UserAgent.ParseAdd("YtDlpQueueDesktop/" + AppVersion.Version);
         return client;
     }
 }

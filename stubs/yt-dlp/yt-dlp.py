@@ -1,11 +1,11 @@
 #!/usr/bin/env python3
 """Stand-in for yt-dlp together with YouTube, which cannot be reached here.
 
-It takes only the options yt-dlp Queue passes and prints what yt-dlp prints for them. Its
+It takes only the options the program passes and prints what yt-dlp prints for them. Its
 "YouTube" is the folder named by YTDLP_STUB_SITE: media files and index.json
   {"videos": [{"id", "title", "channel", "duration", "file", "thumbnail" (optional)}],
    "playlists": [{"id", "title", "videos": [video ids]}]}
-Audio extraction and remuxing go to the real ffmpeg in --ffmpeg-location.
+Audio extraction and conversion to another container go to the real ffmpeg in --ffmpeg-location.
 """
 import json, os, re, subprocess, sys, time
 from urllib.parse import urlparse, parse_qs
@@ -160,7 +160,7 @@ def download(site, video, options):
     elif options.get("--merge-output-format", ext) != ext:
         merged = base + "." + options["--merge-output-format"]
         print(f'[Merger] Merging formats into "{merged}"', flush=True)
-        ffmpeg(location, "-i", path, "-c", "copy", merged)
+        ffmpeg(location, "-i", path, merged)
         os.remove(path)
 
 

@@ -17,7 +17,7 @@ public class FormsTests
         using var form = new MainForm();
         form.Show();
         var controls = All(form).ToList();
-        Assert.Contains(controls, c => c is Label && c.Text == "yt-dlp Queue");
+        Assert.Contains(controls, c => c is Label && c.Text == form.Text);
         Assert.Contains(controls, c => c is Button && c.Text == "♥");
         Assert.Contains(controls, c => c is Button && c.Text == "?");
         var grid = controls.OfType<DataGridView>().Single();
