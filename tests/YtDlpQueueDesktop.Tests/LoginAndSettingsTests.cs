@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.Web.WebView2.WinForms;
 using YtDlpQueueDesktop.Models;
 using YtDlpQueueDesktop.Services;
@@ -73,6 +74,28 @@ public class LoginAndSettingsTests
         }
         finally
         {
+            File.Delete(ToolPaths.ZscalerCertPath);
+        }
+    }
+
+    [Fact]
+    public void TrustedZscalerRootIsWrittenAsPemAtStart()
+    {
+        var pem = Path.Combine(Root, "zscaler-test.pem");
+        Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout \"{Path.Combine(Root, "key.pem")}\" -out \"{pem}\" -days 2 -subj /CN=Zscaler-Test-Root");
+        using var cert = new X509Certificate2(pem);
+        using var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(cert);
+        try
+        {
+            File.Delete(ToolPaths.ZscalerCertPath);
+            ZscalerCertInstaller.EnsureInstalled();
+            Assert.Contains(Convert.ToBase64String(cert.RawData), File.ReadAllText(ToolPaths.ZscalerCertPath));
+        }
+        finally
+        {
+            store.Remove(cert);
             File.Delete(ToolPaths.ZscalerCertPath);
         }
     }
