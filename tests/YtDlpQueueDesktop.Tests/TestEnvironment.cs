@@ -101,8 +101,27 @@ internal static class TestEnvironment
         return form.ShowDialog();
     }
 
-    public static void UseFormsContext() =>
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+    /// <summary>
+    /// Mono's WindowsFormsSynchronizationContext posts through one control, made on the first thread
+    /// that used it, and xunit may run a later test on another thread after an async test. So a test
+    /// posts through a control of its own thread, and new controls don't put Mono's context back.
+    /// </summary>
+    public static void UseFormsContext()
+    {
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(new ThreadFormsContext());
+    }
+
+    private sealed class ThreadFormsContext : SynchronizationContext
+    {
+        private readonly Control _control = new();
+
+        public ThreadFormsContext() => _control.CreateControl();
+
+        public override void Post(SendOrPostCallback d, object? state) => _control.BeginInvoke(d, new[] { state });
+
+        public override void Send(SendOrPostCallback d, object? state) => _control.Invoke(d, new[] { state });
+    }
 
     public static IEnumerable<Control> All(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
