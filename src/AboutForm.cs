@@ -45,10 +45,10 @@ namespace YtDlpQueueDesktop
             });
 
             // Versie
-            var version = "1.1.0";
+            var version = AppVersion.Version;
 
-            // The version is a literal here, not read from the assembly, so it must be kept in
-            // step with the newest entry in Changelog.Entries.
+            // The version comes from AppVersion, not from the assembly, so AppVersion must be kept
+            // in step with the newest entry in Changelog.Entries.
             root.Controls.Add(new Label
             {
                 Text = $"Versie {version}",
