@@ -202,7 +202,7 @@ namespace YtDlpQueueDesktop
                 using var stream = assembly.GetManifestResourceStream(resourceName);
                 if (stream == null) return null;
 
-                var image = System.Drawing.Image.FromStream(stream);
+                var image = Image.FromStream(stream);
                 return new PictureBox
                 {
                     Image = image,

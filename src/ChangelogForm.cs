@@ -43,7 +43,7 @@ namespace YtDlpQueueDesktop
             // auto-sized so the outer panel can scroll when the list grows past the window.
             foreach (var entry in Changelog.Entries)
             {
-                content.Controls.Add(BuildEntryPanel(entry, content));
+                content.Controls.Add(BuildEntryPanel(entry));
             }
 
             scrollPanel.Controls.Add(content);
@@ -74,9 +74,9 @@ namespace YtDlpQueueDesktop
 
         /// <summary>
         /// Builds the block for one release: a header with version and date, a separator, then per
-        /// section a bold title and one bullet line per item. The parent argument is not used.
+        /// section a bold title and one bullet line per item.
         /// </summary>
-        private static Panel BuildEntryPanel(ChangelogEntry entry, FlowLayoutPanel parent)
+        private static Panel BuildEntryPanel(ChangelogEntry entry)
         {
             var wrapper = new FlowLayoutPanel
             {
@@ -107,8 +107,7 @@ namespace YtDlpQueueDesktop
             {
                 Text = entry.Date.ToString("dd-MM-yyyy"),
                 ForeColor = SystemColors.GrayText,
-                AutoSize = true,
-                Location = new Point(0, 0)
+                AutoSize = true
             };
 
             // Position date right after version label

@@ -21,7 +21,7 @@ public class DataGridViewProgressCell : DataGridViewTextBoxCell
     {
         // Cloning keeps the derived type, so cells the grid copies from the template still paint
         // as progress bars.
-        return (DataGridViewProgressCell)base.Clone();
+        return base.Clone();
     }
 
     protected override void Paint(
