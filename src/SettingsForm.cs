@@ -230,11 +230,11 @@ public class SettingsForm : Form
     /// Any failure of the check is caught and shown on the label; it never leaves this method, so
     /// one failing tool does not stop the next check.
     /// </summary>
-    private static async Task SetVersionLabelAsync(Label lbl, Func<Task<UpdateCheckResult>> f)
+    private static async Task SetVersionLabelAsync(Label lbl, Func<Task<UpdateCheckResult>> check)
     {
         try
         {
-            var r = await f();
+            var r = await check();
             lbl.Text = "Actueel: " + r.CurrentVersion;
             lbl.ForeColor = Color.DarkGreen;
         }

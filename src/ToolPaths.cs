@@ -39,8 +39,8 @@ public static class ToolPaths
     {
         var missing = new[]
         {
-            ("yt-dlp.exe", YtDlp), ("ffmpeg.exe", Ffmpeg), ("deno.exe", Deno)
-        }.Where(c => !File.Exists(c.Item2)).Select(c => c.Item1).ToArray();
+            (Name: "yt-dlp.exe", Path: YtDlp), (Name: "ffmpeg.exe", Path: Ffmpeg), (Name: "deno.exe", Path: Deno)
+        }.Where(c => !File.Exists(c.Path)).Select(c => c.Name).ToArray();
         return (missing.Length == 0, missing);
     }
 }

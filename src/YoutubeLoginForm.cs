@@ -93,9 +93,7 @@ public class YoutubeLoginForm : Form
 
             // Uses a fixed per-user profile folder, so the login session survives between openings
             // of this form and cookies can be read back later.
-            string userDataFolder = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "TorviZa", "yt-dlp Queue", "WebView2Profile");
+            string userDataFolder = Path.Combine(ToolPaths.AppDataDir, "WebView2Profile");
             Directory.CreateDirectory(userDataFolder);
 
             // Configure WebView2 to trust the Zscaler root CA without the Windows Trust Store
@@ -287,14 +285,14 @@ public class YoutubeLoginForm : Form
         {
             // A null URI returns every cookie in the profile. Domain matching is a substring
             // check, so subdomains such as accounts.google.com are included.
-            var allCookies = (await _webView.CoreWebView2.CookieManager.GetCookiesAsync(null))
+            var loginCookies = (await _webView.CoreWebView2.CookieManager.GetCookiesAsync(null))
                 .Where(c => c.Domain.Contains("youtube.com", StringComparison.OrdinalIgnoreCase)
                          || c.Domain.Contains("google.com", StringComparison.OrdinalIgnoreCase))
                 .ToList();
 
             // Returns without closing, so the user can sign in further and try again. The finally
             // block re-enables the button.
-            if (allCookies.Count == 0)
+            if (loginCookies.Count == 0)
             {
                 MessageBox.Show(this,
                     "Geen cookies gevonden voor youtube.com/google.com. Ben je daadwerkelijk ingelogd?",
@@ -306,7 +304,7 @@ public class YoutubeLoginForm : Form
             // The ! assumes CookiesPath contains a directory part. A bare file name would give
             // null here.
             Directory.CreateDirectory(Path.GetDirectoryName(cookiesPath)!);
-            WriteNetscapeCookieFile(cookiesPath, allCookies);
+            WriteNetscapeCookieFile(cookiesPath, loginCookies);
 
             SavedCookiesPath = cookiesPath;
             // The dialog is closed only after the file is written, so the caller can rely on
