@@ -10,7 +10,7 @@ namespace YtDlpQueueDesktop.Services;
 public static class CookieFileInspector
 {
     /// <summary>
-    /// Een voor cookies een YouTube-login over het algemeen meerdere dagen geldig blijft; we waarschuwen
+    /// Cookies van een YouTube-login blijven over het algemeen meerdere dagen geldig; we waarschuwen
     /// daarom al ruim voordat ze daadwerkelijk verlopen, zodat een gebruiker tijdig opnieuw kan inloggen.
     /// </summary>
     public static CookieInspectionResult Inspect(string? path, TimeSpan? expiringSoonWindow = null)

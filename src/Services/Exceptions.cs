@@ -1,7 +1,7 @@
 namespace YtDlpQueueDesktop.Services;
 
 /// <summary>
-/// Gebruikersvriendelijke uitzondering voor een krapt cookies-bestand.
+/// Gebruikersvriendelijke uitzondering voor een kapot cookies-bestand.
 /// </summary>
 public class CookiesFileException : Exception
 {
@@ -12,7 +12,7 @@ public class CookiesFileException : Exception
 }
 
 /// <summary>
-/// Uitzondering voor network-interceptie problemen.
+/// Uitzondering voor problemen met netwerkinterceptie.
 /// </summary>
 public class NetworkInterceptException : Exception
 {
